@@ -22,7 +22,7 @@ namespace landalor
             // Any directory in the argument is dropped, so the status file is always looked up
             // under the configured Upo folder.
             file = Path.GetFileName(file);
-            file = Taltavio_JPK.Properties.Settings.Default.Upo + "\\" + file + ".status";
+            file = Path.Combine(Taltavio_JPK.Properties.Settings.Default.Upo, file + ".status");
 
             if (!File.Exists(file))
                 return $"Plik {file} nie istnieje";
@@ -49,7 +49,11 @@ namespace landalor
                         File.WriteAllText(file.Replace(".status", ".html"), wynik);
                         // The HTML is written before it is opened, and the status record is saved
                         // only after the receipt steps succeed.
-                        Process.Start(file.Replace(".status", ".html"));
+                        // On Unix the file is handed to xdg-open.
+                        if (Environment.OSVersion.Platform == PlatformID.Unix)
+                            Process.Start("xdg-open", "\"" + file.Replace(".status", ".html") + "\"");
+                        else
+                            Process.Start(file.Replace(".status", ".html"));
 
                         status = OdswiezStatusDanychXml(statusRequest, status);
                         status.Save(file);
@@ -146,14 +150,15 @@ namespace landalor
         }
 
         /// <summary>
-        /// Reachability is judged by fetching one public page; any exception counts as offline.
+        /// Reachability is judged by fetching the page that the Internet setting names; any exception
+        /// counts as offline.
         /// </summary>
         private static bool SprawdzPolaczenieInternetowe()
         {
             try
             {
                 using (var client = new WebClient())
-                using (var stream = client.OpenRead("http://www.google.com"))
+                using (var stream = client.OpenRead(Taltavio_JPK.Properties.Settings.Default.Internet))
                 {
                     return true;
                 }
