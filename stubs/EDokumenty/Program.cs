@@ -52,12 +52,12 @@ namespace EDokumenty
 
         static void Answer(HttpListenerResponse response, string refId, string folder)
         {
-            string document = Path.Combine(folder, refId + ".xml");
             if (!Directory.Exists(folder))
             {
                 response.StatusCode = (int)HttpStatusCode.ServiceUnavailable;
                 return;
             }
+            string document = Path.Combine(folder, refId + ".xml");
             object answer = File.Exists(document)
                 ? new { Code = 200, Description = "Dokument przyjęty", Upo = Receipt(refId, document) }
                 : (object)new { Code = 404, Description = $"Brak dokumentu o numerze referencyjnym {refId}" };
