@@ -28,9 +28,9 @@ namespace landalor
                 return $"Plik {file} nie istnieje";
 
             XDocument status = XDocument.Load(file);
-            // Returns "błąd" if refId is absent or appears more than once, and that text is then
-            // sent as the reference.
             string refId = PobierzRefId(status);
+            if (refId == null)
+                return $"Brak jednoznacznego elementu refId w pliku {file}";
 
             // A failed reachability check skips the service call and leaves the status file
             // untouched.
@@ -88,7 +88,7 @@ namespace landalor
             }
             catch
             {
-                return "błąd";
+                return null;
             }
         }
 
@@ -128,7 +128,7 @@ namespace landalor
             try
             {
                 // SingleOrDefault throws on duplicates, and a missing element fails on assignment;
-                // either way the catch returns the document, possibly with only Status updated.
+                // either way the record is not saved.
                 XElement status = (from p in documentXml.Descendants()
                                    where p.Name.LocalName == "Status"
                                    select p).SingleOrDefault();
@@ -145,7 +145,7 @@ namespace landalor
             }
             catch
             {
-                return documentXml;
+                throw new Exception("Brak jednoznacznego elementu Status lub StatusOpis");
             }
         }
 
