@@ -6,7 +6,6 @@ using System.Net;
 using System.Xml;
 using System.Diagnostics;
 using System.Xml.Linq;
-using landalor;
 using XadesNetLib.Utils.Certificates;
 using System.Xml.Xsl;
 using Newtonsoft.Json;
