@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -78,12 +77,11 @@ namespace landalor
         {
             try
             {
-                IEnumerable<XElement> xElem = documentXml.Descendants();
-                var refId = (from p in xElem
+                var refId = (from p in documentXml.Descendants()
                              where p.Name.LocalName == "refId"
                              select p.Value).SingleOrDefault();
 
-                return refId.ToString();
+                return refId;
             }
             catch
             {
@@ -118,8 +116,7 @@ namespace landalor
             if (response.StatusCode == HttpStatusCode.ServiceUnavailable)
                 throw new Exception("Serwis e-dokumenty.mf.gov.pl jest obecnie niedostępny. Spróbuj ponownie później");
 
-            StatusRequest request = JsonConvert.DeserializeObject<StatusRequest>(response.Content);
-            return request;
+            return JsonConvert.DeserializeObject<StatusRequest>(response.Content);
         }
 
         private static XDocument OdswiezStatusDanychXml(StatusRequest req, XDocument documentXml)
